@@ -16,7 +16,7 @@ namespace CNAS_Authorize
         private string m_filter_factory = null;
 
         // 分页相关数据
-        private List<Machine> m_range;                    // 当前范围内的数据
+        private List<Machine> m_rangle;                   // 当前范围内的数据
         private List<Machine> m_page;                     // 当前页数据
         private int m_pageSize;                           // 页尺寸
         private int m_pageIndex;                          // 页索引
@@ -74,11 +74,11 @@ namespace CNAS_Authorize
             }
 
             // 重置到初始数据
-            m_range = new List<Machine>();
-            m_range.AddRange(m_machines);
+            m_rangle = new List<Machine>();
+            m_rangle.AddRange(m_machines);
             m_pageSize = 10;
             m_pageIndex = 1;
-            m_pageCount = m_range.Count / m_pageSize + ((m_range.Count % m_pageSize == 0) ? 0 : 1);
+            m_pageCount = m_rangle.Count / m_pageSize + ((m_rangle.Count % m_pageSize == 0) ? 0 : 1);
             m_page = getPageData(m_pageIndex);
         }
 
@@ -104,7 +104,7 @@ namespace CNAS_Authorize
         /// </summary>
         private void updateView()
         {
-            List<Machine> range = new List<Machine>();
+            List<Machine> rangle = new List<Machine>();
             // 调整工作范围
             if(!string.IsNullOrEmpty(m_filter_code) || !string.IsNullOrEmpty(m_filter_factory))
             {
@@ -113,19 +113,19 @@ namespace CNAS_Authorize
                     bool ok = true;
                     if (!string.IsNullOrEmpty(m_filter_code)) { if (machine.MachineCode.IndexOf(m_filter_code) == -1) { ok = false; } }
                     if (!string.IsNullOrEmpty(m_filter_factory)) { if (machine.FactoryName.IndexOf(m_filter_factory) == -1) { ok = false; } }
-                    if (ok) { range.Add(machine); }
+                    if (ok) { rangle.Add(machine); }
                 }
             }
             else
             {
                  // 清空筛选
-                range.AddRange(m_machines);
+                rangle.AddRange(m_machines);
             }
 
             // 调整总个数，总页数
-            m_range = range;
+            m_rangle = rangle;
             m_pageIndex = 1;
-            m_pageCount =  m_range.Count / m_pageSize + ((m_range.Count % m_pageSize == 0) ? 0 : 1);
+            m_pageCount =  m_rangle.Count / m_pageSize + ((m_rangle.Count % m_pageSize == 0) ? 0 : 1);
             m_page = getPageData(m_pageIndex);
         }
 
@@ -149,9 +149,9 @@ namespace CNAS_Authorize
             int i = (pageIndex - 1) * m_pageSize;
 
             List<Machine> page = new List<Machine>(m_pageSize);
-            for (int j = 0; j < m_pageSize && i < m_range.Count; j++)
+            for (int j = 0; j < m_pageSize && i < m_rangle.Count; j++)
             {
-                page.Add(m_range[i]);
+                page.Add(m_rangle[i]);
                 i++;
             }
 
@@ -166,7 +166,7 @@ namespace CNAS_Authorize
         {
             int i = m_pageIndex * m_pageSize;
 
-            if (m_range == null || i >= m_range.Count) { ok = false; return null; }
+            if (m_rangle == null || i >= m_rangle.Count) { ok = false; return null; }
 
             // 分页
             m_pageIndex += 1;
@@ -181,7 +181,7 @@ namespace CNAS_Authorize
         /// <returns></returns>
         public List<Machine> PrevPage(out bool ok)
         {
-            if(m_pageIndex == 1 || m_range == null) { ok = false; return null; }
+            if(m_pageIndex == 1 || m_rangle == null) { ok = false; return null; }
 
             // 分页
             m_pageIndex  -= 1;
